@@ -1,0 +1,67 @@
+using System;
+using Microsoft.Win32;
+using System.Runtime.InteropServices.ComTypes;
+
+namespace CloudStoragePicker.Local
+{
+	/// <summary>
+	/// Each factory builds its picker with Int32.MaxValue as the fifth constructor argument and
+	/// calls Init before handing it out, so callers always receive an initialized picker.
+	/// </summary>
+	public static class PickerFactory
+	{
+		/// <summary>
+		/// The same settings keys, callback, id and caps pass straight through; only the concrete
+		/// picker type differs between factories.
+		/// </summary>
+		public static Picker CreateLibrary(RegistryKey regKey, RegistryKey globalKey,
+							IPickerCallback callback, int id, string name,
+							int maxIdLength, bool comboPicker, ulong caps)
+		{
+			// Init runs after construction rather than inside the constructor, so it sees a fully
+			// built object, including anything set up by derived constructors.
+			LibraryPicker picker = new LibraryPicker(callback, id, name, maxIdLength, Int32.MaxValue, comboPicker, caps, regKey, globalKey);
+			picker.Init();
+			return picker;
+		}
+
+		public static Picker CreateComputer(RegistryKey regKey, RegistryKey globalKey,
+							IPickerCallback callback, int id, string name,
+							int maxIdLength, bool comboPicker, ulong caps)
+		{
+			ComputerPicker picker = new ComputerPicker(callback, id, name, maxIdLength, Int32.MaxValue, comboPicker, caps, regKey, globalKey);
+			picker.Init();
+			return picker;
+		}
+
+		public static Picker CreateNetwork(RegistryKey regKey, RegistryKey globalKey,
+							IPickerCallback callback, int id, string name,
+							int maxIdLength, bool comboPicker, ulong caps)
+		{
+			NetworkPicker picker = new NetworkPicker(callback, id, name, maxIdLength, Int32.MaxValue, comboPicker, caps, regKey, globalKey);
+			picker.Init();
+			return picker;
+		}
+
+		public static Picker CreateFavorite(RegistryKey regKey, RegistryKey globalKey,
+							IPickerCallback callback, int id, string name,
+							int maxIdLength, bool comboPicker, ulong caps)
+		{
+			FavoritePicker picker = new FavoritePicker(callback, id, name, maxIdLength, Int32.MaxValue, comboPicker, caps, regKey, globalKey);
+			picker.Init();
+			return picker;
+		}
+
+		/// <summary>
+		/// The home group picker lists home group computers as browsable folders.
+		/// </summary>
+		public static Picker CreateHomeGroup(RegistryKey regKey, RegistryKey globalKey,
+							IPickerCallback callback, int id, string name,
+							int maxIdLength, bool comboPicker, ulong caps)
+		{
+			HomeGroupPicker picker = new HomeGroupPicker(callback, id, name, maxIdLength, Int32.MaxValue, comboPicker, caps, regKey, globalKey);
+			picker.Init();
+			return picker;
+		}
+	}
+}
