@@ -4,6 +4,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using static CloudStorageService.LogExtension;
+using ShellAPI;
 
 namespace CloudStoragePicker.PickerEntry
 {

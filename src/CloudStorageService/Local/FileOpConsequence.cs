@@ -114,7 +114,7 @@ namespace CloudStorageService.Local
                     // A merged move left no source folder behind, so undo recreates the empty
                     // folder with its old name. The children are restored by their own recorded
                     // steps.
-                    FileOperation.NewFolder(parentItem, srcName, true);
+                    FileOperation.NewFolder(parentItem, srcName, true, null);
                     if (resultDict != null && triggerOnChange != null)
                     {
                         foreach (var result in resultDict)

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 
-using CloudStorageService.Cloud;
 
 namespace CloudStorageService.Local
 {
@@ -51,7 +50,7 @@ namespace CloudStorageService.Local
                 return false;
 
             int comp;
-            return item1.Compare(item2, (uint)(ShellAPI.SICHINTF.SICHINT_CANONICAL | ShellAPI.SICHINTF.SICHINT_TEST_FILESYSPATH_IF_NOT_EQUAL), out comp) == ShellAPI.NOERROR;
+            return item1.Compare(item2, (uint)(ShellAPI.SICHINTF.SICHINT_CANONICAL | ShellAPI.SICHINTF.SICHINT_TEST_FILESYSPATH_IF_NOT_EQUAL), out comp) == ShellAPI.NativeMethods.S_OK;
         }
 
         /// <summary>
@@ -82,7 +81,7 @@ namespace CloudStorageService.Local
             if (result == HR_PATH_NOT_FOUND)
             {
                 string name;
-                if (item != null && item.GetDisplayName(ShellAPI.SIGDN.SIGDN_FILESYSPATH, out name) == ShellAPI.NOERROR)
+                if (item != null && item.GetDisplayName(ShellAPI.SIGDN.SIGDN_FILESYSPATH, out name) == ShellAPI.NativeMethods.S_OK)
                     throw new CloudFileNotFoundException(name);
                 else
                     throw new CloudFileNotFoundException(String.Empty);
@@ -992,7 +991,7 @@ namespace CloudStorageService.Local
                     cons.Add(new FileOpConsequence(FileOpType.NewItem, null, psiNewItem));
                 }
 
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             };
 
             fo.SetOperationFlags(
@@ -1111,63 +1110,63 @@ namespace CloudStorageService.Local
             {
                 if (StartOperations != null)
                     return this.StartOperations();
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.FinishOperations(uint hrResult)
             {
                 if (FinishOperations != null)
                     return this.FinishOperations(hrResult);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PreRenameItem(uint dwFlags, ShellAPI.IShellItem psiItem, string pszNewName)
             {
                 if (PreRenameItem != null)
                     return this.PreRenameItem(dwFlags, psiItem, pszNewName);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PostRenameItem(uint dwFlags, ShellAPI.IShellItem psiItem, string pszNewName, uint hrRename, ShellAPI.IShellItem psiNewlyCreated)
             {
                 if (PostRenameItem != null)
                     return this.PostRenameItem(dwFlags, psiItem, pszNewName, hrRename, psiNewlyCreated);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PreMoveItem(uint dwFlags, ShellAPI.IShellItem psiItem, ShellAPI.IShellItem psiDestinationFolder, string pszNewName)
             {
                 if (PreMoveItem != null)
                     return this.PreMoveItem(dwFlags, psiItem, psiDestinationFolder, pszNewName);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PostMoveItem(uint dwFlags, ShellAPI.IShellItem psiItem, ShellAPI.IShellItem psiDestinationFolder, string pszNewName, uint hrMove, ShellAPI.IShellItem psiNewlyCreated)
             {
                 if (PostMoveItem != null)
                     return this.PostMoveItem(dwFlags, psiItem, psiDestinationFolder, pszNewName, hrMove, psiNewlyCreated);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PreCopyItem(uint dwFlags, ShellAPI.IShellItem psiItem, ShellAPI.IShellItem psiDestinationFolder, string pszNewName)
             {
                 if (PreCopyItem != null)
                     return this.PreCopyItem(dwFlags, psiItem, psiDestinationFolder, pszNewName);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PostCopyItem(uint dwFlags, ShellAPI.IShellItem psiItem, ShellAPI.IShellItem psiDestinationFolder, string pszNewName, uint hrCopy, ShellAPI.IShellItem psiNewlyCreated)
             {
                 if (PostCopyItem != null)
                     return this.PostCopyItem(dwFlags, psiItem, psiDestinationFolder, pszNewName, hrCopy, psiNewlyCreated);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PreDeleteItem(uint dwFlags, ShellAPI.IShellItem psiItem)
             {
                 if (PreDeleteItem != null)
                     return this.PreDeleteItem(dwFlags, psiItem);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PostDeleteItem(uint dwFlags, ShellAPI.IShellItem psiItem, uint hrDelete, ShellAPI.IShellItem psiNewlyCreated)
@@ -1178,49 +1177,49 @@ namespace CloudStorageService.Local
                 // and dialog checks.
                 if (PostDeleteItem != null)
                     PostDeleteItem(dwFlags, psiItem, hrDelete, psiNewlyCreated);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PreNewItem(uint dwFlags, ShellAPI.IShellItem psiDestinationFolder, string pszNewName)
             {
                 if (PreNewItem != null)
                     return this.PreNewItem(dwFlags, psiDestinationFolder, pszNewName);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PostNewItem(uint dwFlags, ShellAPI.IShellItem psiDestinationFolder, string pszNewName, string pszTemplateName, uint dwFileAttributes, uint hrNew, ShellAPI.IShellItem psiNewItem)
             {
                 if (PostNewItem != null)
                     return this.PostNewItem(dwFlags, psiDestinationFolder, pszNewName, pszTemplateName, dwFileAttributes, hrNew, psiNewItem);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.UpdateProgress(uint iWorkTotal, uint iWorkSoFar)
             {
                 if (UpdateProgress != null)
                     return this.UpdateProgress(iWorkTotal, iWorkSoFar);
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.ResetTimer()
             {
                 if (ResetTimer != null)
                     return this.ResetTimer();
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.PauseTimer()
             {
                 if (PauseTimer != null)
                     return this.PauseTimer();
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             uint ShellAPI.IFileOperationProgressSink.ResumeTimer()
             {
                 if (ResumeTimer != null)
                     return this.ResumeTimer();
-                return ShellAPI.NOERROR;
+                return ShellAPI.NativeMethods.S_OK;
             }
 
             #endregion
@@ -1325,7 +1324,7 @@ namespace CloudStorageService.Local
             {
                 // Keeps the last readable item name for the progress data, and falls back to empty
                 // when the item has no display name.
-                if (psiItem != null && psiItem.GetDisplayName(ShellAPI.SIGDN.SIGDN_NORMALDISPLAY, out currentItem) == ShellAPI.NOERROR)
+                if (psiItem != null && psiItem.GetDisplayName(ShellAPI.SIGDN.SIGDN_NORMALDISPLAY, out currentItem) == ShellAPI.NativeMethods.S_OK)
                     return;
 
                 currentItem = String.Empty;

@@ -17,7 +17,7 @@ namespace CloudStorageService.Local
         }
 
         public HomeGroupFile(IShellItem item, HomeGroupService service, string path)
-            : base(item, null, service)
+            : base(item, service, path)
         {
 
         }

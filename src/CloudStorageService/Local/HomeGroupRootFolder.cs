@@ -17,7 +17,7 @@ namespace CloudStorageService.Local
 		{
 		}
 
-		public override Task<ICloudEntry[]> List()
+		public override Task<ICloudEntry[]> List(System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken))
 		{
 			// Shell COM calls run on an STA thread.
 			return TaskFactoryExtension.StartNewTaskInSTA

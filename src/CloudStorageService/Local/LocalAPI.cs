@@ -15,6 +15,8 @@ namespace CloudStorageService.Local
 {
     internal class LocalAPI
     {
+        public const uint S_OK = 0;
+
         public static IFileOperation CreateFileOperationInstance()
         {
             return (IFileOperation)new ShellAPI.FileOperation();

@@ -184,7 +184,7 @@ namespace CloudStorageService.Local
             StringBuilder sb = new StringBuilder(this._name);
             // Separator characters are removed from the display name, so a drive shown as "C:\"
             // becomes "C:".
-            sb.Replace(Path.DirectorySeparatorChar.ToString(), string.Empty);
+            sb.Replace(@"\", string.Empty);
             this._name = sb.ToString();
             this._id = LocalAPI.GetShellItemRefPath(this._item);
 
@@ -396,7 +396,7 @@ namespace CloudStorageService.Local
             return
             Task<ICloudEntry>.Factory.StartNewTaskInSTA(() =>
             {
-                var result = FileOperation.Rename(this._item, name);
+                var result = FileOperation.Rename(this._item, name, null);
                 return CreateFileOperationItem(result, this._parent);
             });
         }
@@ -423,7 +423,7 @@ namespace CloudStorageService.Local
 
             Task<ICloudEntry> task = Task<ICloudEntry>.Factory.StartNewTaskInSTA(() =>
             {
-                var moveResult = FileOperation.Move(this._item, ((LocalFolder)folder)._item, null, consequence, progressController: progressController);
+                var moveResult = FileOperation.Move(this._item, ((LocalFolder)folder)._item, null, consequence, ShellAPI.FileOperationFlag.NONE, progressController);
 
                 if (moveResult != null)
                 {
@@ -454,7 +454,7 @@ namespace CloudStorageService.Local
 
             Task<ICloudEntry> task = Task<ICloudEntry>.Factory.StartNewTaskInSTA(() =>
             {
-                var copyResult = FileOperation.Copy(this._item, ((LocalFolder)folder)._item, consequence, progressController: progressController);
+                var copyResult = FileOperation.Copy(this._item, ((LocalFolder)folder)._item, consequence, ShellAPI.FileOperationFlag.NONE, progressController);
 
                 if (copyResult == null)
                     return null;
@@ -487,7 +487,7 @@ namespace CloudStorageService.Local
 
             Task task = Task.Factory.StartNewTaskInSTA(() =>
             {
-                FileOperation.Delete(this._item, progressController: progressController);
+                FileOperation.Delete(this._item, progressController);
             });
 
             progressController.SetTask(task);
@@ -506,7 +506,7 @@ namespace CloudStorageService.Local
 
             Task task = Task.Factory.StartNewTaskInSTA(() =>
             {
-                FileOperation.MoveToRecycleBin(this._item, owner, consequence, progressController: progressController);
+                FileOperation.MoveToRecycleBin(this._item, owner, consequence, progressController);
             });
 
             progressController.SetTask(task);

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using CloudStorageService.HttpClient;
 using CloudStorageService.Extension;
 using System.Runtime.InteropServices.ComTypes;
 
