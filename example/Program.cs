@@ -1,10 +1,11 @@
-// The host's part: create a picker through LocalPickerCreator, open its root and list it.
+// The host's part: create a picker through LocalPickerCreator, open its root and list it; or search a folder.
 using System;
 using System.Linq;
 using System.Threading.Tasks;
 using CloudStoragePicker;
 using CloudStoragePicker.Local;
 using CloudStorageService;
+using CloudStorageService.Local;
 
 class HostThread : IExternalThread
 {
@@ -21,6 +22,14 @@ static class Program
     static int Main(string[] args)
     {
         ExternalManager.ExternalThread = new HostThread();
+        if (args.Length > 1 && args[0] == "search")
+        {
+            // search TEXT [FOLDER]: the folder's subtree searched by name, hits printed as they come
+            var folder = (ICloudFolderSearchFiles)ServiceFactory.Create(KnownFolderKey.Computer).GetFolderById(args.Length > 2 ? args[2] : @"C:", null);
+            ICloudEntry[] hits = folder.SearchFiles(args[1], null, batch => Console.WriteLine(string.Join(Environment.NewLine, batch.Select(e => "  " + e.Id)))).Result;
+            Console.WriteLine(hits.Length + " found");
+            return 0;
+        }
         var type = args.Length > 0 ? (PickerType)Enum.Parse(typeof(PickerType), args[0]) : PickerType.Computer;
         Picker picker = new LocalPickerCreator(null, 1, type.ToString(), type, 260, 0).CreatePicker();
         BaseRootPickerFolder root = picker.OpenRootFolder(null, new IconImages(), "0").Result;

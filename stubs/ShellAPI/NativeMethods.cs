@@ -107,8 +107,10 @@ namespace ShellAPI
 
         public static uint CoCreateInstance(ref Guid rclsid, IntPtr pUnkOuter, uint dwClsContext, ref Guid riid, out IntPtr ppv)
         {
-            ppv = IntPtr.Zero;
-            return 0x80040154; // REGDB_E_CLASSNOTREG
+            object instance = rclsid == CLSID_SearchFolderItemFactory ? new SearchFolderItemFactory()
+                : rclsid == CLSID_QueryParserManager ? (object)new QueryParserManager() : null;
+            ppv = instance == null ? IntPtr.Zero : ObjectPointers.Get(instance);
+            return instance == null ? 0x80040154 : S_OK; // REGDB_E_CLASSNOTREG
         }
 
         /// <summary>Nobody can insert a disk or answer a prompt here: a path that exists is ready, a

@@ -45,6 +45,7 @@ namespace ShellAPI
         DateTime _created, _modified;
         ulong _size;
         bool _exists;
+        IEnumerable<ShellItem> _matches;
 
         ShellItem(Kind kind, ShellItem parent, string relName, string display, string winPath, string realPath)
         {
@@ -93,8 +94,15 @@ namespace ShellAPI
             return new ShellItem(ItemKind, parent, RelName, Display, WinPath, RealPath);
         }
 
+        /// <summary>A search folder on the desktop whose items are the given matches.</summary>
+        internal static ShellItem SearchFolder(IEnumerable<ShellItem> matches)
+        {
+            return new ShellItem(Kind.Virtual, Desktop, "::{190337d1-b8ca-4121-a639-6d472d16972a}", "Search Results", null, null) { _matches = matches };
+        }
+
         internal IEnumerable<ShellItem> Children()
         {
+            if (_matches != null) return _matches;
             switch (ItemKind)
             {
                 case Kind.Desktop:

@@ -162,7 +162,7 @@ namespace CloudStorageService.Local
                     // returned instead of an empty array.
                     tcs.SetResult(enumCloudEntryVirtualizationAction == null ? null : results.ToArray());
                 });
-            }, cancellationToken, TaskContinuationOptions.None, scheduler);
+            }, CancellationToken.None, TaskContinuationOptions.None, scheduler);
             return tcs.Task;
         }
 
