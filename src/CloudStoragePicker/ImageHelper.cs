@@ -16,8 +16,10 @@ namespace CloudStoragePicker
         {
             try
             {
-                using (Stream stream = File.OpenRead(path))
-                using (Image image = Image.FromStream(stream, false, false))
+                // libgdiplus fills PropertyItems only for an image loaded from a file, not from a stream,
+                // so the picture is loaded by the file name behind the opened stream.
+                using (FileStream stream = File.OpenRead(path))
+                using (Image image = Image.FromFile(stream.Name))
                 {
                     var item = image.PropertyItems.FirstOrDefault(p => p.Id == PropertyTagExifDTOrig);
                     if (item != null && DateTime.TryParseExact(Encoding.ASCII.GetString(item.Value).TrimEnd('\0'), "yyyy:MM:dd HH:mm:ss",
@@ -25,7 +27,7 @@ namespace CloudStoragePicker
                         return taken;
                 }
             }
-            catch (ArgumentException)
+            catch (Exception e) when (e is ArgumentException || e is OutOfMemoryException)
             {
             }
             return DateTime.MinValue;

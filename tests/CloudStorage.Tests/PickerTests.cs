@@ -18,6 +18,28 @@ namespace CloudStorage.Tests
             _machine.Dir("Drives/D");
             using (var bitmap = new Bitmap(40, 20))
                 bitmap.Save(System.IO.Path.Combine(_machine.Dir("Drives/C"), "pic.png"));
+            WriteJpegTaken(System.IO.Path.Combine(_machine.Root, "Drives/C/photo.jpg"), "2021:06:05 14:30:00");
+        }
+
+        /// <summary>A JPEG whose EXIF block (IFD0 -> Exif IFD) holds DateTimeOriginal (0x9003).</summary>
+        static void WriteJpegTaken(string path, string taken)
+        {
+            byte[] jpeg;
+            using (var bitmap = new Bitmap(8, 8))
+            using (var ms = new System.IO.MemoryStream())
+            {
+                bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                jpeg = ms.ToArray();
+            }
+            var tiff = new System.IO.MemoryStream();
+            var w = new System.IO.BinaryWriter(tiff);
+            w.Write(new byte[] { 0x49, 0x49, 0x2A, 0x00 }); w.Write(8);
+            w.Write((ushort)1); w.Write((ushort)0x8769); w.Write((ushort)4); w.Write(1); w.Write(26); w.Write(0);
+            w.Write((ushort)1); w.Write((ushort)0x9003); w.Write((ushort)2); w.Write(20); w.Write(44); w.Write(0);
+            w.Write(System.Text.Encoding.ASCII.GetBytes(taken + "\0"));
+            int length = 2 + 6 + (int)tiff.Length;
+            var app1 = new byte[] { 0xFF, 0xE1, (byte)(length >> 8), (byte)length }.Concat(System.Text.Encoding.ASCII.GetBytes("Exif\0\0")).Concat(tiff.ToArray());
+            System.IO.File.WriteAllBytes(path, jpeg.Take(2).Concat(app1).Concat(jpeg.Skip(2)).ToArray());
         }
 
         public void Dispose() => _machine.Dispose();
@@ -64,6 +86,8 @@ namespace CloudStorage.Tests
             Assert.Null(files.Single(f => f.Name == "notes.txt").Thumbnail);
 
             Assert.Equal(DateTime.MinValue, picture.LoadDateTaken().Result);
+            Assert.Equal(new DateTime(2021, 6, 5, 14, 30, 0), files.Single(f => f.Name == "photo.jpg").LoadDateTaken().Result);
+            Assert.Equal(DateTime.MinValue, files.Single(f => f.Name == "notes.txt").LoadDateTaken().Result);
             Assert.True(picture.LoadDateTaken(new CancellationToken(true)).ContinueWith(t => t.IsCanceled).Result);
         }
     }
