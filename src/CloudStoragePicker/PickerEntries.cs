@@ -28,23 +28,35 @@ namespace CloudStoragePicker
         public int Count { get { lock (_images) return _images.Count; } }
     }
 
-    /// <summary>Icon and thumbnail of an entry, from its shell item.</summary>
+    /// <summary>What folder and file entries share: their picker, parent and images; icon and thumbnail come
+    /// from the entry's shell item.</summary>
     public abstract class PickerEntryImages
     {
         protected const int IconSize = 16, ThumbnailSize = 96;
 
+        protected string _serviceName;
+        protected Picker _picker;
+        protected IPickerFolder _parent;
+        protected IconImages _iconImages;
+
+        protected PickerEntryImages(string serviceName, Picker picker, IPickerFolder parent, IconImages iconImages)
+        {
+            _serviceName = serviceName;
+            _picker = picker;
+            _parent = parent;
+            _iconImages = iconImages;
+        }
+
         public Image Icon { get; private set; }
         public Image Thumbnail { get; private set; }
         public int IconIndex { get; private set; } = -1;
-
-        protected abstract IconImages Images { get; }
 
         protected void LoadShellItemIcon(IShellItem shellItem)
         {
             if (shellItem is IShellItemImageFactory factory && factory.GetImage(new Size(IconSize, IconSize), SIIGBF.SIIGBF_ICONONLY, out Bitmap icon) == NativeMethods.S_OK)
             {
                 Icon = icon;
-                IconIndex = Images != null ? Images.Add(icon) : -1;
+                IconIndex = _iconImages != null ? _iconImages.Add(icon) : -1;
             }
         }
 
@@ -65,25 +77,16 @@ namespace CloudStoragePicker
 
     public abstract class BasePickerFolder : PickerEntryImages, IPickerFolder
     {
-        protected string _serviceName;
-        protected Picker _picker;
         protected ICloudFolder _entry;
-        protected IPickerFolder _parent;
-        protected IconImages _iconImages;
         protected List<IPickerFolder> _childFolders = new List<IPickerFolder>();
         protected IPickerEntry[] _childEntries;
         protected bool _childEntriesFullLoaded;
 
         protected BasePickerFolder(string serviceName, Picker picker, ICloudFolder entry, IPickerFolder parent, IconImages iconImages)
+            : base(serviceName, picker, parent, iconImages)
         {
-            _serviceName = serviceName;
-            _picker = picker;
             _entry = entry;
-            _parent = parent;
-            _iconImages = iconImages;
         }
-
-        protected override IconImages Images { get { return _iconImages; } }
 
         public ICloudFolder Entry { get { return _entry; } }
         public virtual string Name { get { return _entry.Name; } }
@@ -234,22 +237,13 @@ namespace CloudStoragePicker
 
     public abstract class BasePickerFile : PickerEntryImages, IPickerEntry
     {
-        protected string _serviceName;
-        protected Picker _picker;
         protected ICloudFile _entry;
-        protected IPickerFolder _parent;
-        protected IconImages _iconImages;
 
         protected BasePickerFile(string serviceName, Picker picker, ICloudFile entry, IPickerFolder parent, IconImages iconImages)
+            : base(serviceName, picker, parent, iconImages)
         {
-            _serviceName = serviceName;
-            _picker = picker;
             _entry = entry;
-            _parent = parent;
-            _iconImages = iconImages;
         }
-
-        protected override IconImages Images { get { return _iconImages; } }
 
         public ICloudFile Entry { get { return _entry; } }
         public string Name { get { return _entry.Name; } }
