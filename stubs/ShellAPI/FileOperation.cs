@@ -45,7 +45,7 @@ namespace ShellAPI
 
         uint Queue(OpKind kind, IShellItem item, IShellItem dest, string name, uint attributes, IFileOperationProgressSink sink)
         {
-            if ((kind != OpKind.New && !(item is ShellItem)) || (dest != null && !(dest is ShellItem))) return E_INVALIDARG;
+            if (!(item is ShellItem) || (dest != null && !(dest is ShellItem))) return E_INVALIDARG;
             _queue.Add(new Op { Kind = kind, Item = item as ShellItem, Dest = dest as ShellItem, Name = name, Attributes = attributes, Sink = sink });
             return S_OK;
         }
@@ -233,12 +233,8 @@ namespace ShellAPI
             string drive = item.WinPath != null && item.WinPath.Length > 2 && item.WinPath[1] == ':' ? item.WinPath.Substring(0, 3) : null;
             if ((_flags & FileOperationFlag.FOF_ALLOWUNDO) != 0 && drive != null)
             {
+                Directory.CreateDirectory(Path.Combine(ShellItem.Parse(drive).RealPath, "$Recycle.Bin"));
                 ShellItem bin = ShellItem.Parse(drive + "$Recycle.Bin");
-                if (bin == null)
-                {
-                    Directory.CreateDirectory(Path.Combine(ShellItem.Parse(drive).RealPath, "$Recycle.Bin"));
-                    bin = ShellItem.Parse(drive + "$Recycle.Bin");
-                }
                 string target = Path.Combine(bin.RealPath, "$R" + Guid.NewGuid().ToString("N").Substring(0, 8) + "-" + item.RelName);
                 MovePath(item.RealPath, target);
                 recycled = bin.ChildItem(target);
