@@ -22,7 +22,7 @@ namespace CloudStorageService.Local
     /// objects that are not COM objects, so the release and pointer calls serve the shell stand-in's objects;
     /// memory calls go to the real Marshal.
     /// </summary>
-    public static class Marshal
+    internal static class Marshal
     {
         public static int ReleaseComObject(object o) => Real.IsComObject(o) ? Real.ReleaseComObject(o) : 0;
         public static int FinalReleaseComObject(object o) => Real.IsComObject(o) ? Real.FinalReleaseComObject(o) : 0;
@@ -50,7 +50,7 @@ namespace CloudStoragePicker
     /// The drives are the stand-in shell's (SHELLAPI_ROOT/Drives/C is C:\), fixed and ready, with the free and
     /// total space of the disk that holds each drive's folder.
     /// </summary>
-    public sealed class DriveInfo
+    internal sealed class DriveInfo
     {
         readonly string _folder;
 
@@ -88,7 +88,7 @@ namespace CloudStoragePicker
 
     /// <summary>Stand-in for System.IO.File in the picker's namespaces: Windows paths of the stand-in's drives
     /// and shares open the machine folder's files.</summary>
-    public static class File
+    internal static class File
     {
         public static System.IO.FileStream OpenRead(string path)
         {
