@@ -159,7 +159,7 @@ namespace ShellAPI
         public static ShellItem Parse(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
-            if (name.StartsWith("shell:", StringComparison.OrdinalIgnoreCase)) name = "::" + name.Substring(6).TrimStart(':');
+            if (name.StartsWith("shell:", StringComparison.OrdinalIgnoreCase)) name = name.Substring(6);
             ShellItem desktop = Desktop;
             ShellItem item;
             string rest;

@@ -49,6 +49,9 @@ namespace CloudStorage.Tests
             Assert.Equal(@"Docs.library-ms\Docs\Work<C:\Docs\Work", work.Id);
             work.Load().Wait();
             Assert.Equal(@"Docs.library-ms\Docs<C:\Docs", work.Parent.Id);
+            ICloudFolder loose = service.GetFolderById(@"Work<C:\Docs\Work", null);
+            loose.Load().Wait();
+            Assert.Equal(@"C:\Docs", loose.Parent.Id.Split('<')[1]);
             Assert.Equal(@"C:\Music\new.txt<C:\Music\new.txt", service.GetFileById(@"x<C:\Music\new.txt").Id);
 
             var local = (ILocalService)service;

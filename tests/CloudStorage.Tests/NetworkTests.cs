@@ -60,7 +60,7 @@ namespace CloudStorage.Tests
             var root = ComputerPickerTests.OpenRoot(PickerType.Network);
             var batches = new List<IPickerEntry[]>();
             var listing = root.List(IntPtr.Zero, (entries, tcs, ct) => { lock (batches) batches.Add(entries); tcs.SetResult(entries); });
-            listing.Wait();
+            Assert.Equal(2, listing.Result.Length);
             Assert.Equal(2, batches.Count);
             Assert.All(batches, b => Assert.IsType<NetworkPickerFolder>(b.Single()));
 

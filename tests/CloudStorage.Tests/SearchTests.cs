@@ -51,9 +51,12 @@ namespace CloudStorage.Tests
         }
 
         [Fact]
-        public void WithoutACallbackTheResultIsNullAndACancelledTokenCancels()
+        public void WithoutACallbackTheResultIsNullAndACancelledTokenCancelsAndAFailureFails()
         {
             Assert.Null(_docs.SearchFiles("report", null, null).Result);
+
+            var failed = Assert.Throws<AggregateException>(() => _docs.SearchFiles("report", null, entries => throw new InvalidOperationException()).Wait());
+            Assert.IsType<InvalidOperationException>(failed.InnerException);
 
             Task<ICloudEntry[]> cancelled = _docs.SearchFiles("report", null, entries => { }, new CancellationToken(true));
             Assert.Throws<AggregateException>(() => cancelled.Wait(TimeSpan.FromSeconds(10)));

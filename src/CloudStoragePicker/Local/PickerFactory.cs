@@ -5,7 +5,7 @@ using System.Runtime.InteropServices.ComTypes;
 namespace CloudStoragePicker.Local
 {
 	/// <summary>
-	/// Each factory builds its picker with Int32.MaxValue as the fifth constructor argument and
+	/// Each factory builds its picker with no descriptions or icon, as LocalPickerCreator does, and
 	/// calls Init before handing it out, so callers always receive an initialized picker.
 	/// </summary>
 	public static class PickerFactory
@@ -20,7 +20,7 @@ namespace CloudStoragePicker.Local
 		{
 			// Init runs after construction rather than inside the constructor, so it sees a fully
 			// built object, including anything set up by derived constructors.
-			LibraryPicker picker = new LibraryPicker(callback, id, name, maxIdLength, Int32.MaxValue, comboPicker, caps, regKey, globalKey);
+			LibraryPicker picker = new LibraryPicker(id, name, maxIdLength, caps, string.Empty, string.Empty, null, regKey);
 			picker.Init();
 			return picker;
 		}
@@ -29,7 +29,7 @@ namespace CloudStoragePicker.Local
 							IPickerCallback callback, int id, string name,
 							int maxIdLength, bool comboPicker, ulong caps)
 		{
-			ComputerPicker picker = new ComputerPicker(callback, id, name, maxIdLength, Int32.MaxValue, comboPicker, caps, regKey, globalKey);
+			ComputerPicker picker = new ComputerPicker(id, name, maxIdLength, caps, string.Empty, string.Empty, null, regKey);
 			picker.Init();
 			return picker;
 		}
@@ -38,7 +38,7 @@ namespace CloudStoragePicker.Local
 							IPickerCallback callback, int id, string name,
 							int maxIdLength, bool comboPicker, ulong caps)
 		{
-			NetworkPicker picker = new NetworkPicker(callback, id, name, maxIdLength, Int32.MaxValue, comboPicker, caps, regKey, globalKey);
+			NetworkPicker picker = new NetworkPicker(id, name, maxIdLength, caps, string.Empty, string.Empty, null, regKey);
 			picker.Init();
 			return picker;
 		}
@@ -47,7 +47,7 @@ namespace CloudStoragePicker.Local
 							IPickerCallback callback, int id, string name,
 							int maxIdLength, bool comboPicker, ulong caps)
 		{
-			FavoritePicker picker = new FavoritePicker(callback, id, name, maxIdLength, Int32.MaxValue, comboPicker, caps, regKey, globalKey);
+			FavoritePicker picker = new FavoritePicker(id, name, maxIdLength, caps, string.Empty, string.Empty, null, regKey);
 			picker.Init();
 			return picker;
 		}
@@ -59,7 +59,7 @@ namespace CloudStoragePicker.Local
 							IPickerCallback callback, int id, string name,
 							int maxIdLength, bool comboPicker, ulong caps)
 		{
-			HomeGroupPicker picker = new HomeGroupPicker(callback, id, name, maxIdLength, Int32.MaxValue, comboPicker, caps, regKey, globalKey);
+			HomeGroupPicker picker = new HomeGroupPicker(id, name, maxIdLength, caps, string.Empty, string.Empty, null, regKey);
 			picker.Init();
 			return picker;
 		}

@@ -81,15 +81,15 @@ namespace CloudStoragePicker.PickerEntry
 		}
 
 		/// <summary>
-		/// Totals are reset before summing so a repeated call does not add onto the previous
-		/// result.
+		/// Totals are summed afresh in locals, so a repeated call does not add onto the previous
+		/// result and readers never see a partial sum.
 		/// </summary>
 		public override Task GetQuota()
 		{
 			return Task.Factory.StartNew(delegate
 			{
-				_quotaFree = 0L;
-				_quotaTotal = 0L;
+				long free = 0L;
+				long total = 0L;
 				DriveInfo[] drives = DriveInfo.GetDrives();
 				foreach (DriveInfo driveInfo in drives)
 				{
@@ -97,13 +97,15 @@ namespace CloudStoragePicker.PickerEntry
 					// drive all figures stay zero.
 					if (driveInfo.DriveType == DriveType.Fixed && driveInfo.IsReady)
 					{
-						_quotaFree += driveInfo.TotalFreeSpace;
-						_quotaTotal += driveInfo.TotalSize;
+						free += driveInfo.TotalFreeSpace;
+						total += driveInfo.TotalSize;
 					}
 				}
+				_quotaFree = free;
+				_quotaTotal = total;
 				// Example: drives of 500 and 250 total with 100 and 50 free give 150 free and 600
 				// used.
-				_quotaUsed = _quotaTotal.Value - _quotaFree;
+				_quotaUsed = total - free;
 				_quotaAvaliable = true;
 			});
 		}

@@ -100,16 +100,19 @@ namespace CloudStoragePicker.PickerEntry
 				virtualizationList.ListVirtualization(enumCloudEntryVirtualizationAction, cancellationToken)
 					.ContinueWithTCS(tcs, () =>
 					{
-						// tcs completes only after every batch task finishes; the per-batch counts
-						// are only logged.
+						// tcs completes only after every batch task finishes, with the entries of
+						// all batches; the per-batch counts are logged.
 						if (enumTasks.Count > 0)
 						{
 							Task.Factory.ContinueWhenAllTCSTask(enumTasks.ToArray(), tcs, ts =>
 							{
+								var entries = new System.Collections.Generic.List<IPickerEntry>();
 								foreach (var t in ts)
 								{
 									TraceLoggingDebugInfo($"Child entry virtualizated list Count={((t as Task<IPickerEntry[]>)?.Result?.Length ?? 0)}");
+									entries.AddRange(((Task<IPickerEntry[]>)t).Result ?? new IPickerEntry[0]);
 								}
+								tcs.TrySetResult(entries.ToArray());
 							});
 						}
 						else

@@ -46,6 +46,7 @@ namespace CloudStorageService.Local
                     {
                         if (cancellationToken.CanBeCanceled && cancellationToken.IsCancellationRequested)
                         {
+                            Marshal.FinalReleaseComObject(esi);
                             tcs.TrySetCanceled();
                             return;
                         }

@@ -1276,9 +1276,9 @@ namespace CloudStorageService.Local
 
             void ShellAPI.IOperationsProgressDialog.UpdateProgress(ulong ullPointsCurrent, ulong ullPointsTotal, ulong ullSizeCurrent, ulong ullSizeTotal, ulong ullItemsCurrent, ulong ullItemsTotal)
             {
-                // A zero total would divide by zero below, so such updates are dropped and the
-                // last percent and speed are kept.
-                if (ullPointsTotal == 0 || ullSizeTotal == 0)
+                // A zero points total would divide by zero below, so such updates are dropped and
+                // the last percent and speed are kept.
+                if (ullPointsTotal == 0)
                     return;
 
                 percent = 1.0 * ullPointsCurrent / ullPointsTotal;

@@ -175,6 +175,7 @@ namespace CloudStorageService.Local
             // Only file-system locations of the library are asked for.
             shellLibrary.GetFolders(LFF_FORCEFILESYSTEM, typeof(IShellItemArray).GUID, out folders);
             IShellItemArray shellItemArray = (IShellItemArray)Marshal.GetObjectForIUnknown(folders);
+            Marshal.Release(folders);
 
             Marshal.FinalReleaseComObject(shellLibrary);
 

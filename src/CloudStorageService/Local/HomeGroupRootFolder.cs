@@ -53,6 +53,7 @@ namespace CloudStorageService.Local
 								// used it, so no PIDL is kept.
 								NativeMethods.ILFree(pidl);
 							}
+							Marshal.ReleaseComObject(enumList);
 						}
 						Marshal.ReleaseComObject(obj);
 					}

@@ -378,8 +378,8 @@ namespace CloudStorageService.Local
                         parentItem != null)
                     {
                         // When the container and target paths are the same, or the container path
-                        // is empty, the parent folder is built with a null path.
-                        if (parentIdSegs[0] == parentIdSegs[1] || string.IsNullOrEmpty(parentIdSegs[0]))
+                        // is empty or a single segment, the parent folder is built with a null path.
+                        if (parentIdSegs[0] == parentIdSegs[1] || string.IsNullOrEmpty(parentIdSegs[0]) || segs.Length == 1)
                         {
                             return this.CreateFolder(parentItem, (string)null);
                         }

@@ -390,8 +390,8 @@ namespace CloudStorageService.Local
         {
             ShellAPI.NativeMethods.SHELLFLAGSTATE settings;
             ShellAPI.NativeMethods.SHGetSettings(out settings, (uint)ShellAPI.NativeMethods.SSF_MASK.SSF_SHOWSYSFILES);
-            // The result is true when the SSF_SHOWSYSFILES bit is clear, the inverse of what the
-            // bit itself states.
+            // SHELLFLAGSTATE's fShowSysFiles is set when "Don't show hidden files, folders, or
+            // drives" is selected, so the result is true when the bit is clear.
             return (settings & ShellAPI.NativeMethods.SHELLFLAGSTATE.SSF_SHOWSYSFILES) != ShellAPI.NativeMethods.SHELLFLAGSTATE.SSF_SHOWSYSFILES;
         }
 

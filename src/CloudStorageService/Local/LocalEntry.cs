@@ -604,25 +604,32 @@ namespace CloudStorageService.Local
 
         public void SetCancellationToken(Task task, CancellationToken cancellationToken)
         {
-            // Add throws when a token is already registered for this task.
-            _cancelDict.Add(task, cancellationToken);
+            // Add throws when a token is already registered for this task. The operation's thread
+            // reads the map while the caller writes it, hence the lock.
+            lock (_cancelDict)
+                _cancelDict.Add(task, cancellationToken);
         }
 
         bool GetCancellationToken(Task task, out CancellationToken ret)
         {
-            return _cancelDict.TryGetValue(task, out ret);
+            lock (_cancelDict)
+                return _cancelDict.TryGetValue(task, out ret);
         }
 
         public void SetTaskProgressReporter(Task task, Action<ProgressStatusData> progress)
         {
-            _progressDict.Add(task, progress);
+            lock (_progressDict)
+                _progressDict.Add(task, progress);
         }
 
         Action<ProgressStatusData> GetProgressCallback(Task task)
         {
             Action<ProgressStatusData> ret;
+            bool found;
+            lock (_progressDict)
+                found = _progressDict.TryGetValue(task, out ret);
 
-            if (_progressDict.TryGetValue(task, out ret))
+            if (found)
             {
                 return ret;
             }

@@ -144,6 +144,8 @@ namespace CloudStorageService.Local
                 }
                 if ((task.Status == TaskStatus.Canceled) || (cancellationToken.IsCancellationRequested))
                 {
+                    // SearchFilesInternal is not reached, so the ID list is freed here.
+                    if (task.Status == TaskStatus.RanToCompletion) Marshal.FreeCoTaskMem(task.Result);
                     tcs.SetCanceled();
                     return;
                 }
@@ -194,6 +196,13 @@ namespace CloudStorageService.Local
                         {
                             newResult.Add(entrys[i]);
                             continue;
+                        }
+                        // The path-based entry is not reported, so it leaves the results and the
+                        // entry from the ID list takes its place.
+                        if (entrys[i] != null)
+                        {
+                            results.Remove(entrys[i]);
+                            entryIdSet.Remove(entrys[i].Id);
                         }
                         var shellItem = LocalAPI.CreateItemFromIDList(pidls[i]);
                         LocalEntry localEntry = EnumShellItems(shellItem, isNotShowHidden, results, entryIdSet, true) as LocalEntry;
@@ -248,12 +257,12 @@ namespace CloudStorageService.Local
             try
             {
                 // 0x3 is CLSCTX_INPROC_SERVER | CLSCTX_INPROC_HANDLER.
-                if (NativeMethods.CoCreateInstance(
+                if ((hresult = NativeMethods.CoCreateInstance(
                     ref NativeMethods.CLSID_SearchFolderItemFactory,
                     IntPtr.Zero,
                     0x3,
                     ref NativeMethods.IID_ISearchFolderItemFactory,
-                    out sffPtr) == 0)
+                    out sffPtr)) == 0)
                 {
                     sff = Marshal.GetTypedObjectForIUnknown(sffPtr, typeof(ISearchFolderItemFactory)) as ISearchFolderItemFactory;
                 }
@@ -262,7 +271,7 @@ namespace CloudStorageService.Local
                     CheckListHResult(hresult);
                     return;
                 }
-                NativeMethods.SHCreateShellItemArrayFromShellItem(LocalAPI.CreateItemFromIDList(searchFolder), typeof(IShellItemArray).GUID, out scopeItems);
+                hresult = NativeMethods.SHCreateShellItemArrayFromShellItem(LocalAPI.CreateItemFromIDList(searchFolder), typeof(IShellItemArray).GUID, out scopeItems);
 
                 if (scopeItems == null)
                 {
@@ -330,6 +339,8 @@ namespace CloudStorageService.Local
             }
             catch (Exception)
             {
+                // Failures reach SearchFiles, which fails its task with them.
+                throw;
             }
             finally
             {
@@ -396,9 +407,10 @@ namespace CloudStorageService.Local
                     Marshal.FreeHGlobal(pMem);
                 }
             }
-            CheckListHResult(hresult);
             if (qpmPtr != IntPtr.Zero) Marshal.Release(qpmPtr);
             if (parserManager != null) Marshal.FinalReleaseComObject(parserManager);
+            // The parser handed out is released by the caller, also when this throws.
+            CheckListHResult(hresult);
         }
 
         /// <summary>

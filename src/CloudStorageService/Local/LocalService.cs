@@ -237,7 +237,14 @@ namespace CloudStorageService.Local
             // holds.
             ShellAPI.NativeMethods.SHGetIDListFromObject(item, out pidl);
 
-            return CreateShellItemListByPIDL(pidl);
+            try
+            {
+                return CreateShellItemListByPIDL(pidl);
+            }
+            finally
+            {
+                Marshal.FreeCoTaskMem(pidl);
+            }
         }
 
         public Task<CloudQuota> GetQuota()

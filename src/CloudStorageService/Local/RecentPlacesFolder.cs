@@ -167,7 +167,7 @@ namespace CloudStorageService.Local
         {
             // The shell: prefix makes the class GUID path parseable by the shell's parsing-name
             // API.
-            return LocalAPI.CreateItemWithParsingName("shell:::" + RecentPlaces);
+            return LocalAPI.CreateItemWithParsingName("shell:" + RecentPlaces);
         }
 
         public Task<ICloudEntry> Copy(ICloudFolder folder)

@@ -87,8 +87,9 @@ namespace CloudStorageService.Local
                 typeof(IShellItemArray).GUID,
                 out System.IntPtr resultIntPtr);
 
-            // The raw pointer is wrapped as a managed array.
+            // The raw pointer is wrapped as a managed array, which holds its own reference.
             IShellItemArray resultPaths = (IShellItemArray)Marshal.GetObjectForIUnknown(resultIntPtr);
+            Marshal.Release(resultIntPtr);
 
             Marshal.FinalReleaseComObject(library);
 

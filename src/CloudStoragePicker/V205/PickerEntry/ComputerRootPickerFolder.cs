@@ -70,26 +70,26 @@ namespace CloudStoragePicker.V205.PickerEntry
         /// <summary>
         /// Counts only drives that are fixed and ready, so removable and network drives are left
         /// out. For example, a 100 GB drive with 40 GB free and a 500 GB drive with 200 GB free
-        /// give total 600, free 240 and used 360. The fields are written from a pool thread one at
-        /// a time, so readers may see a partial update until QuotaAvaliable turns true.
+        /// give total 600, free 240 and used 360. The sums are built in locals and only then
+        /// written to the fields, so a repeated call never shows readers a partial sum.
         /// </summary>
         public override Task GetQuota()
         {
             return Task.Factory.StartNew(() =>
             {
-                // Free and total are reset so that repeated calls do not keep adding to old sums.
-                // Used is recomputed from them below.
-                _quotaFree = 0;
-                _quotaTotal = 0;
+                long free = 0;
+                long total = 0;
                 foreach (var drive in DriveInfo.GetDrives())
                 {
                     if (drive.DriveType == DriveType.Fixed && drive.IsReady)
                     {
-                        _quotaFree += drive.TotalFreeSpace;
-                        _quotaTotal += drive.TotalSize;
+                        free += drive.TotalFreeSpace;
+                        total += drive.TotalSize;
                     }
                 }
-                _quotaUsed = _quotaTotal.Value - _quotaFree;
+                _quotaFree = free;
+                _quotaTotal = total;
+                _quotaUsed = total - free;
                 _quotaAvaliable = true;
             });
         }
