@@ -63,15 +63,11 @@ namespace CloudStorageService
             return tcs.Task;
         }
 
-        /// <summary>Once all tasks have ended, runs the action on them; tcs then ends with the action's
-        /// exception, or with its default result unless the action completed it.</summary>
+        /// <summary>Once all tasks have ended, runs the action on them, which completes tcs; an exception
+        /// from the action fails it.</summary>
         public static void ContinueWhenAllTCSTask<TResult>(this TaskFactory factory, Task[] tasks, TaskCompletionSource<TResult> tcs, Action<Task[]> action)
         {
-            factory.ContinueWhenAll(tasks, ts =>
-            {
-                tcs.Execute(() => action(ts));
-                tcs.TrySetResult(default(TResult));
-            }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
+            factory.ContinueWhenAll(tasks, ts => tcs.Execute(() => action(ts)), CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
         }
     }
 
